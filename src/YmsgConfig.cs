@@ -34,7 +34,7 @@ namespace YMSGPlugin
                 cfg.EnsureDefaults();
                 return cfg;
             }
-            YmsgConfig fallback = new YmsgConfig();
+            YmsgConfig fallback = Parse(string.Empty);
             fallback.EnsureDefaults();
             return fallback;
         }
