@@ -14,7 +14,9 @@ namespace YMSGPlugin
         public static async Task<YmsgAuthBundle> LoginAsync(YmsgConfig config, string username, string password, string challenge)
         {
             string src = string.IsNullOrWhiteSpace(config.Server.AuthSource) ? "ymsgr" : config.Server.AuthSource;
-            string baseUrl = (config.Server.HttpBaseUrl ?? "http://" + config.Server.Host).TrimEnd('/');
+            string baseUrl = (config.Server.HttpBaseUrl ?? "https://" + config.Server.Host).TrimEnd('/');
+            if (!baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && !new Uri(baseUrl).IsLoopback)
+                throw new InvalidOperationException("httpBaseUrl must use https to send the password.");
             long ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             string tokenUrl = baseUrl + "/config/pwtoken_get?src=" + Url(src) + "&ts=" + ts + "&login=" + Url(username) + "&passwd=" + Url(password ?? string.Empty);
             

@@ -92,6 +92,7 @@ namespace YMSGPlugin
             idx = json.IndexOf('"', idx + 1);
             if (idx < 0) return fallback;
             int end = json.IndexOf('"', idx + 1);
+            while (end > 0 && json[end - 1] == '\\') end = json.IndexOf('"', end + 1);
             if (end < 0) return fallback;
             return json.Substring(idx + 1, end - idx - 1).Replace("\\/", "/").Replace("\\\"", "\"");
         }
@@ -133,7 +134,7 @@ namespace YMSGPlugin
             if (string.IsNullOrWhiteSpace(Plugin.InternalName)) Plugin.InternalName = "ymsg";
             if (string.IsNullOrWhiteSpace(Server.Host)) Server.Host = "ymsgs.dev";
             if (Server.Port <= 0) Server.Port = 5050;
-            if (string.IsNullOrWhiteSpace(Server.HttpBaseUrl)) Server.HttpBaseUrl = "http://ymsgs.dev";
+            if (string.IsNullOrWhiteSpace(Server.HttpBaseUrl)) Server.HttpBaseUrl = "https://ymsgs.dev";
             if (string.IsNullOrWhiteSpace(Server.FileTransferBaseUrl)) Server.FileTransferBaseUrl = "http://filetransfer.msg.ymsgs.dev";
             if (string.IsNullOrWhiteSpace(Server.AvatarSmallPath)) Server.AvatarSmallPath = "/small/?id={hash}&src=ymsgs&fmt=2.0&intl=us&os=win&ver={version}";
             if (string.IsNullOrWhiteSpace(Server.AuthSource)) Server.AuthSource = "ymsgrb";
