@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
-using YMSGPlugin;
 using YMSGPlugin.Stubs;
 
 namespace YMSGPlugin.Tests
@@ -177,8 +176,7 @@ namespace YMSGPlugin.Tests
             Assert.Equal("alice", bob.Next(0x0002).First(7));
 
             _server.Dispose();
-            string warning;
-            Assert.True(bob.Warnings.TryTake(out warning, TimeSpan.FromSeconds(5)));
+            Assert.True(bob.Warnings.TryTake(out _, TimeSpan.FromSeconds(5)));
         }
 
         [Fact]

@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using Xunit;
-using YMSGPlugin;
 
 // Load reads the current folder and the client tests call Load: no two tests run at once.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
