@@ -115,7 +115,7 @@ namespace YMSGPlugin.Tests
             await SignIn("alice", "secret", true);
             InvalidOperationException ex = await Assert.ThrowsAsync<InvalidOperationException>(() => new YmsgClient(_config).LoginAsync("bob", "wrong", TenSeconds()));
             Assert.Equal("pwtoken_get did not return a token.", ex.Message);
-            _config.Server.HttpBaseUrl = "http://" + Dns.GetHostName() + ":1";
+            _config.Server.HttpBaseUrl = "http://ymsg.invalid:1";
             ex = await Assert.ThrowsAsync<InvalidOperationException>(() => new YmsgClient(_config).LoginAsync("alice", "secret", TenSeconds()));
             Assert.Contains("https", ex.Message);
 
